@@ -106,7 +106,12 @@ namespace RENRILIO.Webtop
         [ComUnregisterFunction]
         public static void UnregisterBHO(Type t)
         {
-            
+            RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(BHORegistryKey, true);
+            if (registryKey != null)
+            {
+                registryKey.DeleteSubKey(t.GUID.ToString("B"), false);
+                registryKey.Close();
+            }
         }
 
         [DllImport("wininet.dll", SetLastError = true)]
@@ -117,7 +122,24 @@ namespace RENRILIO.Webtop
             ref uint pcchCookieData,
             int dwFlags,
             IntPtr lpReserved);
-      
+
+        public int SetSite(object site)
+        {
+            if (site != null)
+            {
+                webBrowser = (SHDocVw.WebBrowser)site;
+                webBrowser.DocumentComplete += new DWebBrowserEvents2_DocumentCompleteEventHandler(this.onLoad);
+                webBrowser.OnQuit += new DWebBrowserEvents2_OnQuitEventHandler(this.OnQuit);
+            }
+            else
+            {
+                webBrowser.DocumentComplete -= new DWebBrowserEvents2_DocumentCompleteEventHandler(this.onLoad);
+                webBrowser.OnQuit -= new DWebBrowserEvents2_OnQuitEventHandler(this.OnQuit);
+                webBrowser = null;
+            }
+            return 0;
+        }
+
         public int GetSite(ref Guid guid, out System.IntPtr ppvSite)
         {
             // Get a handle to the interface requested by the container (most likely IOleClientSite)
