@@ -38,7 +38,7 @@ class Reciever
             while (true)
             {
                 byte[] lenghtBuffer = new byte[4];
-                deamon.StandardOutput.BaseStream.Read(lenghtBuffer, 0, 4);
+                if (deamon.StandardOutput.BaseStream.Read(lenghtBuffer, 0, 4) <= 0) break;
                 int responseLength = BitConverter.ToInt32(lenghtBuffer, 0);
                 RENRILIO.Webtop.ContentTransferLogger.getLogger().info("got the response with length: " + responseLength);
                 byte[] buffer = new byte[responseLength];

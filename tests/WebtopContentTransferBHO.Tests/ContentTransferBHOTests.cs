@@ -147,6 +147,68 @@ public class ContentTransferBHOTests : IDisposable
     }
 
     [Fact]
+    public void ClickedMessageGoesToTheDaemonAndItsAnswerIsPublished()
+    {
+        Document page = Load(true);
+        Click(page, Request);
+        AssertRequest(WaitForAnswer(page));
+    }
+
+    [Fact]
+    public void HandleContentXferGoesToTheDaemonAndItsAnswerIsPublished()
+    {
+        Document page = Load(true);
+        Assert.Equal(0, ((IContentTransferBHO)bho).HandleContentXfer(Request));
+        AssertRequest(WaitForAnswer(page));
+    }
+
+    [Fact]
+    public void QuitClearsThePageAndEndsTheDaemon()
+    {
+        Document page = Load(true);
+        Click(page, Request);
+        WaitForAnswer(page);
+
+        browser.Quit();
+        Assert.True(Daemon().WaitForExit(5000));
+        Assert.Empty(page.Elements);
+        Thread.Sleep(300);
+        Assert.Equal(2, page.Window.Scripts.Count);
+    }
+
+    [Fact]
+    public void MessageWithoutEventNameSendsNothing()
+    {
+        Document page = Load(true);
+        Click(page, "{\"objectid\":\"0900a1\"}");
+        Assert.Null(Daemon());
+    }
+
+    [Fact]
+    public void NoDaemonPathStartsNothing()
+    {
+        Registry.LocalMachine.CreateSubKey(SetupKey).DeleteValue("path");
+        Document page = Load(true);
+        Click(page, Request);
+        Assert.Null(Daemon());
+    }
+
+    [Fact]
+    public void RunBatWithMissingJavaStillStartsTheDaemonWithItsArguments()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "NativeSetup-" + Guid.NewGuid().ToString("N")) + Path.DirectorySeparatorChar;
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(folder + "Run.bat", "@echo off\r\n\"/no/such/jre/bin/java\" -Xmx64M -jar \"" + Output + "wdkextnnative.jar\"\r\n");
+        Registry.LocalMachine.CreateSubKey(SetupKey).SetValue("path", folder);
+
+        Document page = Load(true);
+        Click(page, Request);
+        AssertRequest(WaitForAnswer(page));
+        Assert.Contains("-Xmx64M", Daemon().StartInfo.Arguments);
+        Directory.Delete(folder, true);
+    }
+
+    [Fact]
     public void LogIsWrittenInTheTempFolder()
     {
         Load(true);
