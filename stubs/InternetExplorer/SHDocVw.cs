@@ -8,7 +8,6 @@ namespace SHDocVw
     public delegate void DWebBrowserEvents2_DocumentCompleteEventHandler(object pDisp, ref object URL);
     public delegate void DWebBrowserEvents2_OnQuitEventHandler();
 
-    [ComVisible(true)]
     [Guid("D30C1661-CDAF-11D0-8A3E-00C04FC9E26E")]
     public interface IWebBrowser2
     {
@@ -22,7 +21,6 @@ namespace SHDocVw
         event DWebBrowserEvents2_OnQuitEventHandler OnQuit;
     }
 
-    [ComVisible(true)]
     public class Browser : WebBrowser
     {
         public object Document { get; private set; }
