@@ -38,7 +38,17 @@ class Reciever
             while (true)
             {
                 byte[] lenghtBuffer = new byte[4];
-                if (deamon.StandardOutput.BaseStream.Read(lenghtBuffer, 0, 4) <= 0) break;
+                int lenghtRead = 0;
+                while (lenghtRead < 4)
+                {
+                    int read = deamon.StandardOutput.BaseStream.Read(lenghtBuffer, lenghtRead, 4 - lenghtRead);
+                    if (read <= 0)
+                    {
+                        break;
+                    }
+                    lenghtRead += read;
+                }
+                if (lenghtRead < 4) break;
                 int responseLength = BitConverter.ToInt32(lenghtBuffer, 0);
                 RENRILIO.Webtop.ContentTransferLogger.getLogger().info("got the response with length: " + responseLength);
                 byte[] buffer = new byte[responseLength];

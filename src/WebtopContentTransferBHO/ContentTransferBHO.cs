@@ -379,7 +379,7 @@ namespace RENRILIO.Webtop
             {
                 String cookieStr = getCookieString();
                 String requestStr = ContentTransferSerializer.buildRequest(msg, cookieStr);
-                ContentTransferLogger.getLogger().info("Request String is : "+ requestStr);
+                ContentTransferLogger.getLogger().info("Request String length is : " + (requestStr == null ? 0 : requestStr.Length));
                 if (requestStr != null)
                 {
                     dispatchRequest(requestStr);
@@ -420,7 +420,7 @@ namespace RENRILIO.Webtop
             if (deamon == null){
                 return;
             }
-            ContentTransferLogger.getLogger().info("Dispatching the request to deamon: " + requestStr);
+            ContentTransferLogger.getLogger().info("Dispatching the request to deamon, length: " + requestStr.Length);
             byte[] payload = System.Text.Encoding.UTF8.GetBytes(requestStr);
             int messageLength = payload.Length;
             deamon.StandardInput.BaseStream.Write(BitConverter.GetBytes(messageLength), 0, 4);
@@ -594,7 +594,7 @@ namespace RENRILIO.Webtop
                     ContentTransferLogger.getLogger().info("jdk Minor Version " + jdkMinVersion);
                 }
 
-                if (jreMinVersion >= jdkMinVersion)
+                if (jreMinVersion >= jdkMinVersion && !string.IsNullOrEmpty(jrePath))
                 {                    
                     ContentTransferLogger.getLogger().info("latestJREPath :" + jrePath);               
                     return jrePath;

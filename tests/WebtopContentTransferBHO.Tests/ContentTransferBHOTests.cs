@@ -209,11 +209,37 @@ public class ContentTransferBHOTests : IDisposable
     }
 
     [Fact]
-    public void LogIsWrittenInTheTempFolder()
+    public void LogIsWrittenInTheTempFolderWithoutTheCookies()
     {
-        Load(true);
         string log = Path.GetTempPath() + @"\Webtop_BHO.log";
-        using (StreamReader reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-            Assert.Contains("applet present: " + Url, reader.ReadToEnd());
+        long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+        Document page = Load(true);
+        Click(page, Request);
+        WaitForAnswer(page);
+        using (FileStream file = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        {
+            file.Seek(start, SeekOrigin.Begin);
+            string written = new StreamReader(file).ReadToEnd();
+            Assert.Contains("applet present: " + Url, written);
+            // only the stand-in daemon's answer, which echoes the request, may carry them
+            foreach (string line in written.Split('\n'))
+                Assert.True(!line.Contains("s3ss10n") || line.Contains(" response: "), line);
+        }
+    }
+
+    [Fact]
+    public void RecieverReadsALengthThatComesInPieces()
+    {
+        List<string> answers = new List<string>();
+        Reciever reciever = new Reciever();
+        reciever.eventHandlerMainThread += (sender, e) => answers.Add(((Reciever.ResponseFromDaemon)e).ResponseData);
+        ProcessStartInfo info = new ProcessStartInfo("sh", "-c \"printf '\\005\\000'; sleep 0.5; printf '\\000\\000hello'\"");
+        info.RedirectStandardOutput = true;
+        info.UseShellExecute = false;
+        reciever.deamon = Process.Start(info);
+        reciever.Start();
+        Assert.True(reciever.deamon.WaitForExit(5000));
+        Thread.Sleep(300);
+        Assert.Equal(new[] { "hello" }, answers);
     }
 }

@@ -28,8 +28,9 @@ public class ContentTransferSerializerTests
     [Fact]
     public void CookieStringSkipsCrumbsWithoutValueAndKeepsTheFirstOfTwoNames()
     {
-        Dictionary<string, string> cookies = ContentTransferSerializer.parseCookieString("locale=en; secure;  JSESSIONID=1; locale=fr");
-        Assert.Equal(2, cookies.Count);
+        Dictionary<string, string> cookies = ContentTransferSerializer.parseCookieString("locale=en; secure;  JSESSIONID=1; locale=fr; token=YWJjZA==");
+        Assert.Equal(3, cookies.Count);
+        Assert.Equal("YWJjZA==", cookies["token"]);
         Assert.Equal("en", cookies["locale"]);
         Assert.Equal("1", cookies["JSESSIONID"]);
         Assert.Empty(ContentTransferSerializer.parseCookieString(null));

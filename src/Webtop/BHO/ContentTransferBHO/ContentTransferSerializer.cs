@@ -130,7 +130,7 @@ namespace RENRILIO.Webtop
             {
                 foreach (string crumb in crumbs)
                 {
-                    var nameval = crumb.Split('=');
+                    var nameval = crumb.Split(new char[] { '=' }, 2);
 
                     if (nameval.Length >= 2)
                     {
