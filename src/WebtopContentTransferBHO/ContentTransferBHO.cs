@@ -160,21 +160,21 @@ namespace RENRILIO.Webtop
             url = URL as String;
             localDocument = webBrowser.Document as HTMLDocument;
 
-            object applet = ((DispHTMLDocument)localDocument).getElementById("applet_present");
+            object applet = localDocument.getElementById("applet_present");
             if (applet != null)
             {
                 ContentTransferLogger.getLogger().info("applet present: " + url);
                 document = localDocument;
                 IHTMLElement element;
 
-                if (((DispHTMLDocument)document).getElementById(ELEMENT_ID) == null)
+                if (document.getElementById(ELEMENT_ID) == null)
                 {
                     ContentTransferLogger.getLogger().info("Inserting Element");
-                    element = ((DispHTMLDocument)document).createElement(ELEMENT_NAME);
+                    element = document.createElement(ELEMENT_NAME);
                     element.id = ELEMENT_ID;
                     element.setAttribute("WebtopBHOVersion", getBhoVersion(), 1);
 
-                    ((DispHTMLDocument)document).appendChild(element as IHTMLDOMNode);
+                    document.appendChild(element as IHTMLDOMNode);
                     //Adding the on click event
                     DHTMLEventHandler h = new DHTMLEventHandler(document);
                     h.Handler += new DHTMLEvent(clickHandler);
@@ -301,7 +301,7 @@ namespace RENRILIO.Webtop
                 string src = s.ToString();
 
                 //Executing the prepared script
-                ((DispHTMLDocument)document).parentWindow.execScript(src, "JScript");
+                document.parentWindow.execScript(src, "JScript");
 
                 ContentTransferLogger.getLogger().info("Executed Script");
             }
@@ -312,7 +312,7 @@ namespace RENRILIO.Webtop
             try
             {
                 ContentTransferLogger.getLogger().info("on quit-Clearing the cached Document");
-                ((DispHTMLDocument)localDocument).open("text/html", Missing.Value, Missing.Value, Missing.Value);
+                localDocument.open("text/html", Missing.Value, Missing.Value, Missing.Value);
 
                 if (contentTransferDeamon != null && !contentTransferDeamon.HasExited)
                 {
@@ -355,13 +355,13 @@ namespace RENRILIO.Webtop
             public void Call()
             {
                 // We call the outside Handler while passing it the event parameters
-                Handler(((DispHTMLDocument)Document).parentWindow.@event);
+                Handler(Document.parentWindow.@event);
             }
         }
 
         private void clickHandler(IHTMLEventObj e)
         {
-            IHTMLElement el = e.srcElement as IHTMLElement;
+            IHTMLElement el = e.srcElement;
             String msg = el.getAttribute("transfer_message", 0) as String;
             if (msg != null){
                 ContentTransferLogger.getLogger().info("caught the transfer request with payload :" + msg);
@@ -394,8 +394,8 @@ namespace RENRILIO.Webtop
 
         private String getCookieString()
         {
-            String cookieStr = ((DispHTMLDocument)document).cookie;
-            String uri = ((IWebBrowser2)webBrowser).LocationURL;
+            String cookieStr = document.cookie;
+            String uri = webBrowser.LocationURL;
             ContentTransferLogger.getLogger().info("Fetching the http only cookie for the url " + uri);
 
             uint pcchCookieData = 512;
@@ -856,7 +856,7 @@ namespace RENRILIO.Webtop
             string src = s.ToString();
 
             //Executing the prepared script
-            ((DispHTMLDocument)document).parentWindow.execScript(src, "JScript");
+            document.parentWindow.execScript(src, "JScript");
         }
     
     }
