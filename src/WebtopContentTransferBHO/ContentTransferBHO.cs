@@ -274,7 +274,7 @@ namespace RENRILIO.Webtop
                 s.AppendLine();
                 s.Append("      console.log(\"BHO entry point not registered correctly, trying to get the element to generate click event.\");");
                 s.AppendLine();
-                s.Append("      var element = document.getElementById(\"67ffc103-051e-48ed-8f5a-76c9c82a36f2\");");
+                s.Append("      var element = document.getElementById(\"" + ELEMENT_ID + "\");");
                 s.AppendLine();
                 s.Append("      if (element && element.length && element.length > 0) {");
                 s.AppendLine();
@@ -715,7 +715,7 @@ namespace RENRILIO.Webtop
             if (bhoVersion == null)
             {
                 String uuid = typeof(ContentTransferBHO).GUID.ToString("B");
-                string subKey = @"Software\Microsoft\Windows\CurrentVersion\Explorer\Browser Helper Objects\" + uuid;
+                string subKey = BHORegistryKey + @"\" + uuid;
                 bhoVersion = loadBhoRegistry(subKey, "WebtopBHOVersion");
             }
             return bhoVersion;
