@@ -483,10 +483,10 @@ namespace RENRILIO.Webtop
                     contentTransferDeamon = startProcess(javaPath,argument);
                     contentTransferDeamon.StandardInput.AutoFlush = true;
                     //start receiving response thread
-                    Reciever receiverThread = new Reciever();
-                    receiverThread.eventHandlerMainThread += responseFromDaemon_event;
-                    receiverThread.deamon = contentTransferDeamon;
-                    receiverThread.Start();
+                    Reciever reciever = new Reciever();
+                    reciever.eventHandlerMainThread += responseFromDaemon_event;
+                    reciever.deamon = contentTransferDeamon;
+                    reciever.Start();
                     ContentTransferLogger.getLogger().info("Started the deamon.");
                 }
                 catch (Exception e)
